@@ -21,4 +21,11 @@ namespace CyleNor
         Ban = 401,
         Overtime = 104
     }
+
+    /// <summary>业务回调消息：状态 + 文本。</summary>
+    public class MsgBase
+    {
+        public MsgState State { get; set; }
+        public string Message { get; set; }
+    }
 }

@@ -558,6 +558,13 @@ namespace CyleNor
                 if (File.Exists(strFilePath))
                 {
                     strSec = Path.GetFileNameWithoutExtension(strFilePath);
+                    // 门户地址
+                    string portal = ContentValue(strSec, "portal").Trim();
+                    if (portal != "")
+                    {
+                        portal_offical = portal.EndsWith("/") ? portal : portal + "/";
+                        portal_offical_asset = portal_offical + "assets/";
+                    }
                     try
                     {
                         user_token = Decrypt(ContentValue(strSec, "token")).ToString();

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using CyleNor.SerializeObject;
 using System.Net.Http;
 
 namespace CyleNor

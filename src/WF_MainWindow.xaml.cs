@@ -15,7 +15,6 @@ using System.Diagnostics;
 using CyleNor.Functions;
 using System.Windows.Media.Animation;
 using System.Windows.Controls.Primitives;
-using System.Runtime.Remoting.Channels;
 using MessageBox = System.Windows.MessageBox;
 using CyleNor;
 using CyleNor.Config;

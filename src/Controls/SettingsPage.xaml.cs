@@ -650,7 +650,7 @@ namespace CyleNor.Controls
 
                 // 尝试加载对应的语言资源
                 ResourceDictionary langDict = new ResourceDictionary();
-                Uri resourceUri = new Uri($"lang/Resources.welvozo.{currentLanguage}.xaml", UriKind.Relative);
+                Uri resourceUri = new Uri($"lang/Resources.{currentLanguage}.xaml", UriKind.Relative);
 
                 try
                 {
@@ -662,7 +662,7 @@ namespace CyleNor.Controls
                     // 如果找不到对应语言的资源，尝试使用默认的中文资源
                     try
                     {
-                        resourceUri = new Uri("lang/Resources.welvozo.zh-CN.xaml", UriKind.Relative);
+                        resourceUri = new Uri("lang/Resources.zh-CN.xaml", UriKind.Relative);
                         langDict = new ResourceDictionary();
                         langDict.Source = resourceUri;
                         return langDict[key] as string ?? key;
