@@ -139,12 +139,26 @@ namespace CyleNor
         private static bool _logStatisticsEnabled = true;
         private static bool IsLogUploadEnabled = false;
         private static bool IsUploadSuspended = false;
-        private static readonly List<LogEntry> PendingLogs = new List<LogEntry>();
+        internal static readonly List<LogEntry> PendingLogs = new List<LogEntry>();
         private static readonly HashSet<string> UploadedLogHashes = new HashSet<string>();
         private static readonly object LogUploadLock = new object();
         private static DateTime LastLogUploadTime = DateTime.MinValue;
         private static DateTime LastUploadAttemptTime = DateTime.MinValue;
         private const int STATS_UPDATE_THROTTLE_MS = 500;
+        private const int LOG_UPLOAD_INTERVAL_MS = 30000;   // 自动重试（上报）间隔
+        private const int LOG_RETRY_BACKOFF_MS = 20000;     // 失败日志的重试退避
+        private const int LOG_EXPIRE_MINUTES = 60;          // 待上报日志的过期时间
+        private const int MAX_PENDING_LOGS = 5000;
+        private const int MAX_UPLOADED_HASHES = 10000;
+        private static System.Timers.Timer LogRetryTimer;
+
+        // 内核控制接口地址（BuildFlowConfig 的 clash_api 与 YAML 的 external-controller 端口）
+        public static string CoreControllerAddress = "127.0.0.1:9090";
+        private static System.Threading.CancellationTokenSource DebugMonitorCts;
+        private static readonly object StatsLock = new object();
+        private static LogStatistics _logStatistics = new LogStatistics();
+        private static readonly Dictionary<string, long> CoreConnectionBytes = new Dictionary<string, long>();
+        private static DateTime LastStatsUpdateTime = DateTime.MinValue;
 
         #endregion
 
