@@ -74,9 +74,10 @@ namespace CyleNor
             if (_logStatisticsEnabled)
             {
                 bool changed;
+                string chainServer = SelectVPN != null && SelectVPN.Of_IfChain ? SelectVPN.Of_server : null;
                 lock (StatsLock)
                 {
-                    changed = _logStatistics.AddLogLine(level, payload);
+                    changed = _logStatistics.AddLogLine(level, payload, chainServer);
                 }
                 if (changed) NotifyLogStatistics(false);
             }

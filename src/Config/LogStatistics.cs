@@ -54,9 +54,10 @@ namespace CyleNor.Config
         }
 
         /// <summary>
-        /// 计入内核 /logs 的一行（type 为级别，payload 为内容），有计入时返回 true
+        /// 计入内核 /logs 的一行（type 为级别，payload 为内容），有计入时返回 true。
+        /// chainServer：代理链时主线路的服务器，sing-box 会另记一行 PoProxy 连往它的前置一跳，不计为连接
         /// </summary>
-        public bool AddLogLine(string type, string payload)
+        public bool AddLogLine(string type, string payload, string chainServer = null)
         {
             bool isError = string.Equals(type, "error", StringComparison.OrdinalIgnoreCase);
             string network = null, target = null, outbound = null;
@@ -72,6 +73,10 @@ namespace CyleNor.Config
                 network = m.Groups[2].Success ? "UDP" : "TCP";
                 target = m.Groups[3].Value;
                 outbound = m.Groups[1].Value;
+                if (outbound == "PoProxy" && target == chainServer)
+                {
+                    network = null;
+                }
             }
             if (network == null && !isError)
             {
