@@ -2088,6 +2088,7 @@ namespace CyleNor.Controls
                                                     StopConnectingTimer();
                                                     
                                                     Service.ifConnect = true;
+                                                    Service.StartTrafficCheck();
                                                     SpeedButton.Content = GetLocalizedString("wf_saas_disconnect");
                                                     SpeedButton.IsEnabled = true;
                                                     Service.OV_Status = GetLocalizedString("wf_saas_connected");
