@@ -52,7 +52,7 @@ namespace CyleNor
             {
                 Node = v,
                 Place = string.Join(" · ", new[] { v.Location, v.Info }.Where(s => !string.IsNullOrEmpty(s))),
-                Plan = string.Join(" · ", new[] { v.Plan_Name, v.Plan_Bandwidth }.Where(s => !string.IsNullOrEmpty(s))),
+                Plan = string.Join(" · ", new[] { v.Plan_Name, string.IsNullOrEmpty(v.Plan_Bandwidth) ? "" : v.Plan_Bandwidth + " Mbps" }.Where(s => !string.IsNullOrEmpty(s))),
                 Current = v.Id == currentId ? Visibility.Visible : Visibility.Collapsed
             }).ToList();
             if (Service.VpnList.Count > 0)

@@ -12,7 +12,7 @@ namespace CyleNor.Functions
         {
             Service.UserFaceStart(msg =>
             {
-                Application.Current.Dispatcher.Invoke(() =>
+                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     if (msg.State == MsgState.Susuccess)
                     {
@@ -46,7 +46,7 @@ namespace CyleNor.Functions
                     };
                     nb.ShowDialog();
                     onCancelled?.Invoke();
-                });
+                }));
             });
         }
     }
