@@ -151,6 +151,7 @@ namespace CyleNor
         #region 版本
 
         public static string remote_version = "";
+        public static string remote_download_url = "";
 
         #endregion
 
