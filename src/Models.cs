@@ -72,4 +72,13 @@ namespace CyleNor
             Hash = Service.EncryptString(uid + "|" + deviceUuid + "|" + session + "|" + time + "|" + level + "|" + message);
         }
     }
+
+    /// <summary>账号下的设备（app/device/list）。</summary>
+    public class DeviceClass
+    {
+        public string Device_Uuid { get; set; }
+        public string Device_Name { get; set; }
+        public string Platform { get; set; }
+        public string Last_Seen { get; set; }
+    }
 }

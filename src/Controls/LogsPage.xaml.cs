@@ -389,7 +389,7 @@ namespace CyleNor.Controls
             }
         }
 
-        private static string FormatBytes(long bytes)
+        internal static string FormatBytes(long bytes)
         {
             if (bytes < 1024) return bytes + " B";
             double kb = bytes / 1024.0;
