@@ -26,8 +26,11 @@ namespace CyleNor.Tests
                 .Where(f => !f.Contains(Path.DirectorySeparatorChar + "obj" + Path.DirectorySeparatorChar)
                          && !f.Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar)
                          && !f.Contains(Path.DirectorySeparatorChar + "lang" + Path.DirectorySeparatorChar));
-            var asked = files.Where(f => f.EndsWith(".cs"))
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "GetLocalizedString\\(\\s*\"([^\"]+)\"\\s*\\)"))
+            var code = files.Where(f => f.EndsWith(".cs")).Select(File.ReadAllText).ToList();
+            // 代码中取文本：GetLocalizedString("键")，以及 SetResourceReference(…) 中的每个字符串
+            var asked = code.SelectMany(c => Regex.Matches(c, "GetLocalizedString\\(\\s*\"([^\"]+)\"\\s*\\)"))
+                .Concat(code.SelectMany(c => Regex.Matches(c, "SetResourceReference\\([^;]*;"))
+                    .SelectMany(m => Regex.Matches(m.Value, "\"([^\"]+)\"")))
                 .Concat(files.Where(f => f.EndsWith(".xaml"))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\\{DynamicResource\\s+([^}\\s]+)\\s*\\}")))
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
