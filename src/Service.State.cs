@@ -141,7 +141,7 @@ namespace CyleNor
         private static bool IsUploadSuspended = false;
         internal static readonly List<LogEntry> PendingLogs = new List<LogEntry>();
         private static readonly HashSet<string> UploadedLogHashes = new HashSet<string>();
-        private static readonly object LogUploadLock = new object();
+        internal static readonly object LogUploadLock = new object();
         private static DateTime LastLogUploadTime = DateTime.MinValue;
         private static DateTime LastUploadAttemptTime = DateTime.MinValue;
         private const int STATS_UPDATE_THROTTLE_MS = 500;

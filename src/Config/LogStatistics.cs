@@ -36,13 +36,13 @@ namespace CyleNor.Config
         // 按连接数排序的前 n 个目标
         public List<KeyValuePair<string, long>> GetTopTargets(int n)
         {
-            return TargetCounts.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key).Take(n).ToList();
+            return TargetCounts.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Take(n).ToList();
         }
 
         // 按流量排序的前 n 个目标
         public List<KeyValuePair<string, long>> GetTopTargetsByBytes(int n)
         {
-            return TargetBytes.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key).Take(n).ToList();
+            return TargetBytes.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Take(n).ToList();
         }
 
         public LogStatistics Clone()
