@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using CyleNor.Functions;
 
 namespace CyleNor
 {
@@ -11,6 +12,52 @@ namespace CyleNor
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             Service.ReadConfig();
+            Service.device_uuid = CredentialStore.GetDeviceUuid();
+
+            // 恢复最后登录用户的凭据（token、线路、规则、设置）
+            CredentialItem credential = null;
+            if (CredentialStore.LastUsername != "")
+            {
+                credential = CredentialStore.LoadUserCredential(CredentialStore.LastUsername);
+                CredentialStore.ApplyUserCredential(credential);
+            }
+
+            if (credential != null && credential.AutoLogin && credential.Token != "")
+            {
+                ShowMainWindow();
+            }
+            else
+            {
+                ShowLoginWindow();
+            }
+        }
+
+        // 登录窗口：登录成功打开主窗口，未登录就关闭则退出程序
+        private void ShowLoginWindow()
+        {
+            WF_LoginWindow login = new WF_LoginWindow();
+            if (login.ShowDialog() == true)
+            {
+                ShowMainWindow();
+            }
+            else
+            {
+                Current.Shutdown();
+            }
+        }
+
+        // 主窗口：切换用户或退出登录后回到登录窗口
+        private void ShowMainWindow()
+        {
+            WF_MainWindow main = new WF_MainWindow();
+            main.myevent += (value) =>
+            {
+                if (value == "Switch" || value == "Logout")
+                {
+                    Dispatcher.BeginInvoke(new Action(ShowLoginWindow));
+                }
+            };
+            main.Show();
         }
 
         /// <summary>

@@ -1,11 +1,122 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using CyleNor.Functions;
 
 namespace CyleNor
 {
     public static partial class Service
     {
-        // 占位：由“Start”议题实现
-        public static void UserLogout(Action<MsgBase> action) { action(new MsgBase { State = MsgState.Error, Message = "" }); }
-        public static void UserAppDeviceLogout(Action<MsgBase> action, string uuid) { action(new MsgBase { State = MsgState.Error, Message = "" }); }
+        // 用户登录：成功后设置用户信息并保存凭据（自动登录）
+        public static void UserLogin(Action<MsgBase> action, string account, string password)
+        {
+            Task.Factory.StartNew(() =>
+            {
+                Dictionary<string, string> heards = new Dictionary<string, string>()
+                {
+                    {"account", account},
+                    {"password", password},
+                    {"device_uuid", device_uuid},
+                    {"device_name", Environment.MachineName},
+                    {"platform", "windows"}
+                };
+
+                // 登录请求不带旧的 token
+                user_token = "";
+                string res = RestPOSTOffical(portal_offical + "app/login", heards);
+
+                if (res == "" || res == null)
+                {
+                    message.Message = "无法连接服务器，请检查网络后重试";
+                    message.State = MsgState.Error;
+                    action(message);
+                    return;
+                }
+
+                try
+                {
+                    JObject jObject1 = JsonConvert.DeserializeObject<JObject>(res);
+                    string Status = jObject1["status"].ToString();
+                    string Msg = jObject1["msg"]?.ToString() ?? "";
+
+                    if (Status == "success")
+                    {
+                        // 用户信息记入凭据，再由凭据写回 Service（含该用户的线路、规则与设置）
+                        JToken data = jObject1["data"];
+                        CredentialItem credential = CredentialStore.LoadUserCredential(data["username"]?.ToString() ?? account);
+                        credential.Token = data["token"]?.ToString() ?? "";
+                        credential.AutoLogin = true;
+                        credential.Uid = data["uid"]?.ToString() ?? "";
+                        credential.Phone = data["phone"]?.ToString() ?? "";
+                        credential.Email = data["email"]?.ToString() ?? "";
+                        credential.Role = data["role"]?.ToString() ?? "";
+                        credential.SaasRuleOnly = (int?)data["saas_rule_only"] ?? 0;
+                        credential.FaceVerified = (bool?)data["face_verified"] ?? false;
+                        CredentialStore.SaveUserCredential(credential);
+                        CredentialStore.ApplyUserCredential(credential);
+                        user_token_type = data["token_type"]?.ToString() ?? "Bearer";
+
+                        message.Message = Msg;
+                        message.State = MsgState.Susuccess;
+                        action(message);
+                        return;
+                    }
+
+                    message.Message = Msg;
+                    message.State = MsgState.Error;
+                    action(message);
+                }
+                catch (Exception)
+                {
+                    message.Message = "登录数据分析失败";
+                    message.State = MsgState.Error;
+                    action(message);
+                }
+            });
+        }
+
+        // 退出登录：门户作废当前 token
+        public static void UserLogout(Action<MsgBase> action)
+        {
+            PostAccount(action, "app/logout", new Dictionary<string, string>());
+        }
+
+        // 设备退出：从账号的设备列表中移除该设备
+        public static void UserAppDeviceLogout(Action<MsgBase> action, string uuid)
+        {
+            PostAccount(action, "app/device/logout", new Dictionary<string, string>() { {"device_uuid", uuid} });
+        }
+
+        private static void PostAccount(Action<MsgBase> action, string path, Dictionary<string, string> heards)
+        {
+            Task.Factory.StartNew(() =>
+            {
+                string res = RestPOSTOffical(portal_offical + path, heards);
+
+                if (res == "" || res == null)
+                {
+                    message.Message = "无法连接服务器，请检查网络后重试";
+                    message.State = MsgState.Error;
+                    action(message);
+                    return;
+                }
+
+                try
+                {
+                    JObject jObject1 = JsonConvert.DeserializeObject<JObject>(res);
+                    message.Message = jObject1["msg"]?.ToString() ?? "";
+                    message.State = jObject1["status"]?.ToString() == "success" ? MsgState.Susuccess : MsgState.Error;
+                    action(message);
+                }
+                catch (Exception)
+                {
+                    message.Message = "数据分析失败";
+                    message.State = MsgState.Error;
+                    action(message);
+                }
+            });
+        }
     }
 }

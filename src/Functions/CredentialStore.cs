@@ -23,6 +23,14 @@ namespace CyleNor.Functions
         public string UnselectedSaaSRules { get; set; } = "";
         public string LogStatisticsEnabled { get; set; } = "";
 
+        // 登录时记下的用户信息，自动登录时显示
+        public string Uid { get; set; } = "";
+        public string Phone { get; set; } = "";
+        public string Email { get; set; } = "";
+        public string Role { get; set; } = "";
+        public int SaasRuleOnly { get; set; }
+        public bool FaceVerified { get; set; }
+
         // 设置
         public string Language { get; set; } = "";
         public bool CloseOnExit { get; set; }
@@ -120,6 +128,32 @@ namespace CyleNor.Functions
             credential.EnableProxy = Service.EnableProxy;
             credential.ProxyPort = Service.ProxyPort;
             SaveUserCredential(credential);
+        }
+
+        /// <summary>把用户凭据写回 Service（SaveCurrentUserCredential 的反向）。</summary>
+        public static void ApplyUserCredential(CredentialItem credential)
+        {
+            Service.username = credential.Username;
+            Service.user_token = credential.Token;
+            Service.user_token_type = credential.Token != "" ? "Bearer" : "";
+            Service.uid = credential.Uid;
+            Service.phone = credential.Phone;
+            Service.email = credential.Email;
+            Service.user_role = credential.Role;
+            Service.saas_rule_only = credential.SaasRuleOnly;
+            Service.FaceVerified = credential.FaceVerified;
+            Service.lc_select_server_id = credential.Server;
+            Service.lc_select_rule_id = credential.Rule_id;
+            Service.unselectedSaaSRules = credential.UnselectedSaaSRules;
+            if (credential.Language != "") Service.applang = credential.Language;
+            Service.CloseOnExit = credential.CloseOnExit;
+            Service.RemoteDNS = credential.RemoteDNS;
+            Service.EnableCustomDNS = credential.EnableCustomDNS;
+            Service.CustomDNSIP = credential.CustomDNSIP;
+            Service.TunMode = credential.TunMode;
+            Service.GEOIP_CN_DIRECT = credential.GEOIP_CN_DIRECT;
+            Service.EnableProxy = credential.EnableProxy;
+            Service.ProxyPort = credential.ProxyPort;
         }
 
         /// <summary>最后登录的用户名</summary>
