@@ -53,10 +53,11 @@ namespace CyleNor
                         credential.Email = data["email"]?.ToString() ?? "";
                         credential.Role = data["role"]?.ToString() ?? "";
                         credential.SaasRuleOnly = (int?)data["saas_rule_only"] ?? 0;
-                        credential.FaceVerified = (bool?)data["face_verified"] ?? false;
                         CredentialStore.SaveUserCredential(credential);
                         CredentialStore.ApplyUserCredential(credential);
                         user_token_type = data["token_type"]?.ToString() ?? "Bearer";
+                        // 人脸核验状态只取自门户应答，不存入本地凭据
+                        FaceVerified = (bool?)data["face_verified"] ?? false;
 
                         message.Message = Msg;
                         message.State = MsgState.Susuccess;

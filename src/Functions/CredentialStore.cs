@@ -29,7 +29,6 @@ namespace CyleNor.Functions
         public string Email { get; set; } = "";
         public string Role { get; set; } = "";
         public int SaasRuleOnly { get; set; }
-        public bool FaceVerified { get; set; }
 
         // 设置
         public string Language { get; set; } = "";
@@ -141,7 +140,6 @@ namespace CyleNor.Functions
             Service.email = credential.Email;
             Service.user_role = credential.Role;
             Service.saas_rule_only = credential.SaasRuleOnly;
-            Service.FaceVerified = credential.FaceVerified;
             Service.lc_select_server_id = credential.Server;
             Service.lc_select_rule_id = credential.Rule_id;
             Service.unselectedSaaSRules = credential.UnselectedSaaSRules;

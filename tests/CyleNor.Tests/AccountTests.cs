@@ -59,7 +59,6 @@ namespace CyleNor.Tests
             // 模拟重新启动：Service 中的用户状态清空，界面语言来自配置文件
             Service.username = Service.phone = Service.user_role = Service.user_token = Service.lc_select_server_id = "";
             Service.saas_rule_only = 0;
-            Service.FaceVerified = true;
             Service.applang = "en-US";
 
             CredentialStore.ApplyUserCredential(CredentialStore.LoadUserCredential(CredentialStore.LastUsername));
@@ -68,7 +67,6 @@ namespace CyleNor.Tests
             Assert.Equal("13800000003", Service.phone);
             Assert.Equal("User", Service.user_role);
             Assert.Equal(1, Service.saas_rule_only);
-            Assert.False(Service.FaceVerified);
             Assert.Equal("3", Service.lc_select_server_id);
             Assert.Equal("12", Service.lc_select_rule_id);
             Assert.Equal("en-US", Service.applang); // 凭据未记语言时保留原语言
