@@ -94,29 +94,7 @@ namespace CyleNor
         {
             Task.Factory.StartNew(() =>
             {
-                string res = RestPOSTOffical(portal_offical + path, heards);
-
-                if (res == "" || res == null)
-                {
-                    message.Message = "无法连接服务器，请检查网络后重试";
-                    message.State = MsgState.Error;
-                    action(message);
-                    return;
-                }
-
-                try
-                {
-                    JObject jObject1 = JsonConvert.DeserializeObject<JObject>(res);
-                    message.Message = jObject1["msg"]?.ToString() ?? "";
-                    message.State = jObject1["status"]?.ToString() == "success" ? MsgState.Susuccess : MsgState.Error;
-                    action(message);
-                }
-                catch (Exception)
-                {
-                    message.Message = "数据分析失败";
-                    message.State = MsgState.Error;
-                    action(message);
-                }
+                action(ParsePortalAnswer(RestPOSTOffical(portal_offical + path, heards), "无法连接服务器，请检查网络后重试"));
             });
         }
     }
