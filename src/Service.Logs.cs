@@ -162,7 +162,7 @@ namespace CyleNor
         }
 
         /// <summary>
-        /// 停止读取内核报告，上报剩余日志后关闭日志上报
+        /// 停止读取内核报告并关闭日志上报
         /// </summary>
         public static void StopDebugRealTimeMonitoring()
         {
@@ -172,7 +172,6 @@ namespace CyleNor
                 DebugMonitorCts.Cancel();
                 DebugMonitorCts = null;
             }
-            UploadPendingLogs();
             DisableLogUpload();
         }
 

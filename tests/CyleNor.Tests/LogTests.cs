@@ -176,7 +176,7 @@ namespace CyleNor.Tests
         }
 
         [Fact]
-        public void MonitoringReadsTheCoreUntilStoppedAndUploadsItsLogs()
+        public void MonitoringReadsTheCoreUntilStopped()
         {
             fixture.SignIn("13800000001");
             Fresh();
@@ -231,9 +231,8 @@ namespace CyleNor.Tests
                 Assert.Equal(1, s.SaasCount);
                 Assert.Equal(3000, s.TargetBytes["monitor.example.com"]);
 
-                // 停止后不再读取，剩余日志上报到门户
+                // 停止后不再读取
                 Service.StopDebugRealTimeMonitoring();
-                Wait.Until(() => fixture.Portal.ReceivedLogs.Any(l => (string)l["message"] == payload));
                 int after = polls;
                 Thread.Sleep(2500);
                 Assert.Equal(after, polls);
