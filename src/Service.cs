@@ -686,7 +686,7 @@ namespace CyleNor
             // 基础地址
             string url = "http://127.0.0.1:9090/configs?force=true";
             
-            string secret = "<mihomo-secret>";
+            string secret = "CLASH_SECRET_PLACEHOLDER"; // 与 YAML 模板中的 secret 一致
 
             // 路径和请求体
             string is64Bit = is64BitOS ? "amd64" : "i386";
