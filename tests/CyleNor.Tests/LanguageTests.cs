@@ -27,8 +27,8 @@ namespace CyleNor.Tests
                          && !f.Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar)
                          && !f.Contains(Path.DirectorySeparatorChar + "lang" + Path.DirectorySeparatorChar));
             var code = files.Where(f => f.EndsWith(".cs")).Select(File.ReadAllText).ToList();
-            // 代码中取文本：GetLocalizedString("键")，以及 SetResourceReference(…) 中的每个字符串
-            var asked = code.SelectMany(c => Regex.Matches(c, "GetLocalizedString\\(\\s*\"([^\"]+)\"\\s*\\)"))
+            // 代码中取文本：GetLocalizedString("键")、TryFindResource("键")，以及 SetResourceReference(…) 中的每个字符串
+            var asked = code.SelectMany(c => Regex.Matches(c, "(?:GetLocalizedString|TryFindResource)\\(\\s*\"([^\"]+)\"\\s*\\)"))
                 .Concat(code.SelectMany(c => Regex.Matches(c, "SetResourceReference\\([^;]*;"))
                     .SelectMany(m => Regex.Matches(m.Value, "\"([^\"]+)\"")))
                 .Concat(files.Where(f => f.EndsWith(".xaml"))
