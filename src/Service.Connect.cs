@@ -183,14 +183,9 @@ namespace CyleNor
             timer_check.Start();
         }
 
-        // 每秒字节数 → 数值与单位（B/s、KB/s、MB/s）
+        // 每秒字节数 → 数值与单位（KB/s、MB/s），最小单位 KB/s 与 SaaS 页折线图的基准一致
         public static string FormatSpeed(long bytesPerSecond, out string unit)
         {
-            if (bytesPerSecond < 1024)
-            {
-                unit = "B/s";
-                return bytesPerSecond.ToString();
-            }
             if (bytesPerSecond < 1024 * 1024)
             {
                 unit = "KB/s";

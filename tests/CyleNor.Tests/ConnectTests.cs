@@ -143,8 +143,8 @@ namespace CyleNor.Tests
         public void SpeedIsFormattedWithTheUnitsTheChartReads()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            Assert.Equal("512", Service.FormatSpeed(512, out string unit));
-            Assert.Equal("B/s", unit);
+            Assert.Equal("0.5", Service.FormatSpeed(512, out string unit));
+            Assert.Equal("KB/s", unit);
             Assert.Equal("1.5", Service.FormatSpeed(1536, out unit));
             Assert.Equal("KB/s", unit);
             Assert.Equal("2.0", Service.FormatSpeed(2 * 1024 * 1024, out unit));
@@ -164,8 +164,8 @@ namespace CyleNor.Tests
                 Service.StartTrafficCheck();
                 Assert.Equal("5", Service.Mode);
                 Assert.True(got.Wait(3000));
-                Assert.Equal("B/s", args.UploadUnit);
-                Assert.Equal("B/s", args.DownloadUnit);
+                Assert.Equal("KB/s", args.UploadUnit);
+                Assert.Equal("KB/s", args.DownloadUnit);
             }
             finally
             {
