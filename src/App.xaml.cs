@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Windows;
 using CyleNor.Functions;
 
@@ -46,7 +47,8 @@ namespace CyleNor
             }
         }
 
-        // 主窗口：切换用户或退出登录后回到登录窗口
+        // 主窗口：切换用户或退出登录后重新启动程序（AutoLogin 已存为 false，新进程显示登录窗口），
+        // 上一用户的页面与 Service 状态不会留到下一次登录
         private void ShowMainWindow()
         {
             WF_MainWindow main = new WF_MainWindow();
@@ -54,7 +56,11 @@ namespace CyleNor
             {
                 if (value == "Switch" || value == "Logout")
                 {
-                    Dispatcher.BeginInvoke(new Action(ShowLoginWindow));
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        Process.Start(Environment.ProcessPath);
+                        Current.Shutdown();
+                    }));
                 }
             };
             main.Show();
