@@ -19,7 +19,7 @@ namespace CyleNor
         Step = 103,
         Next = 104,
         Ban = 401,
-        Overtime = 104
+        Overtime = 105
     }
 
     /// <summary>业务回调消息：状态 + 文本。</summary>
