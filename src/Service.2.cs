@@ -59,7 +59,7 @@ namespace CyleNor
                     strFile = SockConfig.sock_content_site_remote;
                 }
                 strFile_SaaS_Rule = strFile;
-                string site_main_proxy = "type: trojan\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    password: " + SelectVPN.Of_password + "\r\n    skip-cert-verify: true\r\n    udp: true";
+                string site_main_proxy = "type: trojan\r\n    server: " + SelectVPN.Of_server + "\r\n    port: " + SelectVPN.Of_port + "\r\n    password: " + SelectVPN.Of_password + "\r\n    skip-cert-verify: false\r\n    udp: true";
                 strFile_SaaS_Rule = strFile_SaaS_Rule.Replace("{main_proxy}", site_main_proxy);//主线路 设置为trojan
             }
             else
@@ -71,17 +71,17 @@ namespace CyleNor
                 }
                 else if (SelectVPN.Of_pop_public_protocol.ToLower() == "trojan")
                 {
-                    pop_proxy = "type: trojan\r\n    server: " + SelectVPN.Of_pop_public_ip + "\r\n    port: " + SelectVPN.Of_pop_public_port + "\r\n    password: " + SelectVPN.Of_pop_public_password + "\r\n    skip-cert-verify: true\r\n    udp: true";
+                    pop_proxy = "type: trojan\r\n    server: " + SelectVPN.Of_pop_public_ip + "\r\n    port: " + SelectVPN.Of_pop_public_port + "\r\n    password: " + SelectVPN.Of_pop_public_password + "\r\n    skip-cert-verify: false\r\n    udp: true";
                 }
                 else
                 {
-                    pop_proxy = "type: trojan\r\n    server: " + SelectVPN.Of_pop_public_ip + "\r\n    port: " + SelectVPN.Of_pop_public_port + "\r\n    password: " + SelectVPN.Of_pop_public_password + "\r\n    skip-cert-verify: true\r\n    udp: true";
+                    pop_proxy = "type: trojan\r\n    server: " + SelectVPN.Of_pop_public_ip + "\r\n    port: " + SelectVPN.Of_pop_public_port + "\r\n    password: " + SelectVPN.Of_pop_public_password + "\r\n    skip-cert-verify: false\r\n    udp: true";
                 }
                 strFile_SaaS_Rule = strFile_SaaS_Rule.Replace("{pop_proxy}", pop_proxy);
                 if (SelectVPN.Of_type == "default")
                 {
                     //默认线路没有 main 线路，需要默认一个无效的 trojan
-                    string trojan = "type: trojan\r\n    server: 1.1.1.1\r\n    port: 2222\r\n    password: 3333\r\n    skip-cert-verify: true\r\n    udp: true";
+                    string trojan = "type: trojan\r\n    server: 1.1.1.1\r\n    port: 2222\r\n    password: 3333\r\n    skip-cert-verify: false\r\n    udp: true";
                     strFile_SaaS_Rule = strFile_SaaS_Rule.Replace("{main_proxy}", trojan);
                 }
                 else
@@ -206,6 +206,8 @@ namespace CyleNor
             catch (IOException)
             {
                 OV_Status = GetLocalizedString("Main_Status_ConfigError");
+                action.Invoke(new MsgBase { State = MsgState.Error, Message = OV_Status });
+                return;
             }
             action.Invoke(new MsgBase { State = MsgState.Susuccess });
         }
@@ -265,7 +267,7 @@ namespace CyleNor
                     o["tls"] = new Newtonsoft.Json.Linq.JObject
                     {
                         ["enabled"] = true,
-                        ["insecure"] = true,
+                        ["insecure"] = false,
                     };
                     break;
             }
@@ -371,8 +373,8 @@ namespace CyleNor
             }
             if (string.IsNullOrWhiteSpace(flow)) return null;
 
-            // 仅远端模式的出站需要通过 dns_remote 解析服务器域名
-            string domainResolver = (useSaasContent || isSiteLine) ? null : "dns_remote";
+            // 仅远端模式的出站需要指定解析服务器域名的 DNS：用 dns_local（dns_remote 本身经代理出站，不能用来解析代理服务器）
+            string domainResolver = (useSaasContent || isSiteLine) ? null : "dns_local";
 
             // ===== 构造 outbound =====
             string popOutbound;

@@ -68,6 +68,7 @@ namespace CyleNor
                 SetConsoleCtrlHandler(IntPtr.Zero, true);
                 GenerateConsoleCtrlEvent(0, 0);
                 Thread.Sleep(10);
+                FreeConsole();
                 SetConsoleCtrlHandler(IntPtr.Zero, false);
             }
             catch (InvalidOperationException)
@@ -215,14 +216,14 @@ namespace CyleNor
         {
             try
             {
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
                 PingReply reply = pingSender.Send(ip, 350);
 
                 if (reply.Status == IPStatus.Success)
                     return reply.RoundtripTime.ToString();
                 else
                 {
-                    Ping p2 = new Ping();
+                    using Ping p2 = new Ping();
                     PingReply reply2 = p2.Send(ip, 350);
                     if (reply2.Status == IPStatus.Success)
                     {
@@ -230,7 +231,7 @@ namespace CyleNor
                     }
                     else //第二次
                     {
-                        Ping p3 = new Ping();
+                        using Ping p3 = new Ping();
                         PingReply reply3 = p3.Send(ip, 350);
                         if (reply3.Status == IPStatus.Success)
                         {
@@ -254,8 +255,9 @@ namespace CyleNor
         public static void SetDnsServer(string networkAdapterId, string[] dnsServers)
         {
             string safeAdapterId = (networkAdapterId ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher objMOS = new ManagementObjectSearcher($"SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID='{safeAdapterId}'");
-            foreach (ManagementObject objMO in objMOS.Get())
+            using ManagementObjectSearcher objMOS = new ManagementObjectSearcher($"SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID='{safeAdapterId}'");
+            using ManagementObjectCollection objMOC = objMOS.Get();
+            foreach (ManagementObject objMO in objMOC)
             {
                 ManagementBaseObject objdns = objMO.GetMethodParameters("SetDNSServerSearchOrder");
                 objdns["DNSServerSearchOrder"] = dnsServers;
@@ -276,7 +278,8 @@ namespace CyleNor
                 }
                 else
                 {
-                    string[] lcDNS = { originDNS1, originDNS2 };
+                    // 只存了首选 DNS 时不传空串（WMI 拒绝空地址）
+                    string[] lcDNS = originDNS2 == "" ? new[] { originDNS1 } : new[] { originDNS1, originDNS2 };
                     SetDnsServer(localAdapterGUID, lcDNS);
                 }
             }
@@ -286,8 +289,9 @@ namespace CyleNor
         public static void SetDnsServerAutomatic(string networkAdapterId) //设置为自动获取
         {
             string safeAdapterId = (networkAdapterId ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher objMOS = new ManagementObjectSearcher($"SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID='{safeAdapterId}'");
-            foreach (ManagementObject objMO in objMOS.Get())
+            using ManagementObjectSearcher objMOS = new ManagementObjectSearcher($"SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID='{safeAdapterId}'");
+            using ManagementObjectCollection objMOC = objMOS.Get();
+            foreach (ManagementObject objMO in objMOC)
             {
                 ManagementBaseObject objdns = objMO.GetMethodParameters("SetDNSServerSearchOrder");
                 objdns["DNSServerSearchOrder"] = null;
@@ -480,7 +484,8 @@ namespace CyleNor
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
                 if (user_token != "")
                 {
-                    request.AddHeader("Authorization", user_token);
+                    // 与 RestGETOffical 相同：补上 "Bearer " 前缀
+                    request.AddHeader("Authorization", user_token.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? user_token : "Bearer " + user_token.TrimStart());
                 }
                 if (null != ParameterDic && ParameterDic.Count > 0)
                 {

@@ -447,6 +447,11 @@ namespace CyleNor
                 
                 if (string.IsNullOrEmpty(res))
                 {
+                    // 有一个规则包取不到，列表就凑不齐：结束加载并告知调用方
+                    isLoadingRule = false;
+                    message.Message = "SaaS规则获取失败";
+                    message.State = MsgState.Error;
+                    action(message);
                     return;
                 }
 
@@ -513,14 +518,18 @@ namespace CyleNor
                     }
                     else
                     {
+                        // 其余规则包仍在加载：isLoadingRule 已由 GetRuleList 置为 true，这里不再写，
+                        // 以免晚写的 true 盖掉最后一个完成的任务写下的 false
                         message.State = MsgState.Susuccess;
                         action(message);
-                        isLoadingRule = true;
                     }
                 }
                 catch (Exception)
                 {
                     isLoadingRule = false;
+                    message.Message = "SaaS规则获取失败";
+                    message.State = MsgState.Error;
+                    action(message);
                 }
             });
         }

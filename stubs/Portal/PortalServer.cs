@@ -153,11 +153,12 @@ namespace CyleNor.Portal
                 : Reply.Json(new JObject { ["status"] = "error", ["msg"] = "接口不存在" }, 404);
         }
 
-        /// <summary>Accepts "Authorization: &lt;token&gt;" and "Authorization: Bearer &lt;token&gt;".</summary>
+        /// <summary>Accepts "Authorization: Bearer &lt;token&gt;", the token type the login answer names.</summary>
         private Account Authenticate(HttpListenerRequest raw, out string token)
         {
             token = (raw.Headers["Authorization"] ?? "").Trim();
-            if (token.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) token = token.Substring(7).Trim();
+            if (!token.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
+            token = token.Substring(7).Trim();
             if (token.Length == 0) return null;
             lock (_lock) return _tokens.TryGetValue(token, out Account acc) ? acc : null;
         }

@@ -112,6 +112,10 @@ namespace CyleNor.Tests
             Assert.DoesNotContain("203.0.113.10", flow);
             Assert.Contains("server: 203.0.113.30", yaml);
             Assert.DoesNotContain("203.0.113.10", yaml);
+            // 线路 3 的前置代理是 trojan：两种内核都校验证书
+            Assert.Contains("\"tls\":{\"enabled\":true,\"insecure\":false}", flow);
+            Assert.Contains("skip-cert-verify: false", yaml);
+            Assert.DoesNotContain("skip-cert-verify: true", yaml);
         }
 
         [Fact]

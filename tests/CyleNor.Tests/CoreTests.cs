@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using CyleNor;
 using CyleNor.Config;
 using CyleNor.Functions;
@@ -62,6 +66,46 @@ namespace CyleNor.Tests
             Assert.False(packages["201"].ISSelected);
             Assert.True(packages["202"].ISSelected);
             Assert.Equal(Service.portal_offical + "assets/rules/Office/Teams/Teams.png", packages["201"].Rule_Image);
+            // 超时与“下一步”是两个不同的状态
+            Assert.NotEqual(MsgState.Next, MsgState.Overtime);
+        }
+
+        [Fact]
+        public void UnansweredPackageEndsLoadingWithError()
+        {
+            // 列出规则包 1、却对规则包本身答空的门户
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = listener.GetContext(); } catch { return; }
+                    byte[] body = Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath == "/Saas/9/rules" ? "{\"message\":\"ok\",\"data\":[\"1\"]}" : "");
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                }
+            });
+            string portal = Service.portal_offical;
+            Service.portal_offical = url;
+            try
+            {
+                Service.saas_rule_only = 1;
+                Service.SelectVPN = new VPNClass { Id = "1", Saas_Id = "9" };
+                MsgBase msg = Wait.For(Service.GetRuleList, m => m.State == MsgState.Error);
+                Assert.Equal("SaaS规则获取失败", msg.Message);
+                Assert.False(Service.isLoadingRule);
+            }
+            finally
+            {
+                Service.portal_offical = portal;
+            }
         }
 
         [Fact]
@@ -114,6 +158,9 @@ namespace CyleNor.Tests
             JObject pop = flow["outbounds"].Children<JObject>().Single(o => (string)o["tag"] == "PoProxy");
             Assert.Equal("socks", (string)pop["type"]);
             Assert.Equal("198.51.100.10", (string)pop["server"]);
+            // 代理服务器的域名由直连 DNS 解析：dns_remote 自己经代理出站
+            Assert.Equal("dns_local", (string)pop["domain_resolver"]);
+            Assert.Equal("dns_local", (string)main["domain_resolver"]);
         }
 
         [Fact]
