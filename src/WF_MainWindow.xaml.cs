@@ -893,7 +893,7 @@ namespace CyleNor
                 {
                     try
                     {
-                        System.IO.Stream resStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("CyleNor.logo.ico");
+                        using System.IO.Stream resStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("CyleNor.logo.ico");
                         if (resStream != null)
                         {
                             notifyIcon.Icon = new System.Drawing.Icon(resStream);
@@ -928,9 +928,11 @@ namespace CyleNor
         /// </summary>
         private void CloseWindow(object sender, EventArgs e)
         {
+            // 托盘“退出”按退出处理，结束后还原用户的退出设置
+            bool closeOnExit = Service.CloseOnExit;
             Service.CloseOnExit = true;
             closeWanFlowWindows();
-            Service.CloseOnExit = false;
+            Service.CloseOnExit = closeOnExit;
         }
 
         /// <summary>

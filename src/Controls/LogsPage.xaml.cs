@@ -41,6 +41,7 @@ namespace CyleNor.Controls
                 Service.LogStatisticsUpdated -= OnLogStatisticsUpdated;
                 Service.LogStatisticsUpdated += OnLogStatisticsUpdated;
                 UpdateStatisticsDisplay();
+                refreshTimer.Start(); // 卸载时停了定时器，重新加载时恢复
                 return;
             }
             

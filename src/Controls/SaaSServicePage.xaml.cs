@@ -346,7 +346,9 @@ namespace CyleNor.Controls
             }
             finally
             {
-                _isDetectionRunning = false;
+                // 只有本次检测仍是当前检测时才清标志，旧检测结束时不清掉新检测的
+                if (_detectionCancellationTokenSource == null || _detectionCancellationTokenSource.Token == cancellationToken)
+                    _isDetectionRunning = false;
             }
         }
 
@@ -667,7 +669,7 @@ namespace CyleNor.Controls
             TimeSpan duration = DateTime.Now - _connectStartTime;
             
             // 使用时:分:秒格式
-            tb_duration.Text = duration.ToString(@"hh\:mm\:ss");
+            tb_duration.Text = ((int)duration.TotalHours).ToString("00") + duration.ToString(@"\:mm\:ss"); // 超过 24 小时小时数继续累加
         }
 
         /// <summary>

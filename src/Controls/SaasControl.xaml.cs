@@ -29,6 +29,7 @@ namespace CyleNor.Controls
             trafficUpdateTimer.Interval = TimeSpan.FromSeconds(1);
             trafficUpdateTimer.Tick += TrafficUpdateTimer_Tick;
             this.Loaded += SaasControl_Loaded;
+            this.Unloaded += (s, e) => trafficUpdateTimer.Stop(); // 离开可视树时停表，重新加载时按开关恢复
         }
         
         private void SaasControl_Loaded(object sender, RoutedEventArgs e)
@@ -37,6 +38,7 @@ namespace CyleNor.Controls
             NodeList.ItemsSource = nodeItems;
             LoadSampleNodes();
             UpdateSelectedNodeInfo();
+            if (ConnectToggle.IsChecked == true) trafficUpdateTimer.Start();
         }
         
         // 加载示例节点

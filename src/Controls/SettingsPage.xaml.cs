@@ -237,8 +237,9 @@ namespace CyleNor.Controls
                                         Service.localDNS2 = "";
                                     }
                                 }
-                                else
+                                else if (Service.localGateway == "")
                                 {
+                                    // 尚未选定网关时才清空：已检测到的 DNS 不被后面不合用的网关覆盖
                                     Service.localDNS1 = "";
                                     Service.localDNS2 = "";
                                 }
@@ -260,8 +261,9 @@ namespace CyleNor.Controls
             try
             {
                 var name = string.Empty;
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                foreach (ManagementObject os in searcher.Get())
+                using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+                using var results = searcher.Get();
+                foreach (ManagementObject os in results)
                 {
                     name = os["Name"].ToString().Trim();
                 }
@@ -277,9 +279,8 @@ namespace CyleNor.Controls
         {
             try
             {
-                Ping ping = new Ping();
-                ping.Send(v, 1000);
-                return true;
+                using Ping ping = new Ping();
+                return ping.Send(v, 1000).Status == IPStatus.Success;
             }
             catch
             {
@@ -469,7 +470,8 @@ namespace CyleNor.Controls
         private void tbProxyPort_TextChanged(object sender, TextChangedEventArgs e)
         {
             var txt = sender as TextBox;
-            if (txt != null)
+            // 删空端口是编辑中途，不提示也不重置
+            if (txt != null && txt.Text != "")
             {
                 int port;
                 if (!int.TryParse(txt.Text, out port) ||
@@ -555,7 +557,7 @@ namespace CyleNor.Controls
                                     {
                                         // 根据当前语言显示相应的提示信息
                                         string updateAdviceText = GetLocalizedString("Main_Update_Available");
-                                        if (string.IsNullOrEmpty(updateAdviceText))
+                                        if (string.IsNullOrEmpty(updateAdviceText) || updateAdviceText == "Main_Update_Available")
                                         {
                                             updateAdviceText = "发现新版本 " + Service.remote_version + "，是否立即更新？";
                                         }
@@ -566,7 +568,7 @@ namespace CyleNor.Controls
 
                                         // 根据当前语言显示标题
                                         string updateTitle = GetLocalizedString("Main_Update_Title");
-                                        if (updateTitle == null)
+                                        if (string.IsNullOrEmpty(updateTitle) || updateTitle == "Main_Update_Title")
                                         {
                                             updateTitle = "发现新版本";
                                         }
