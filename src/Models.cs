@@ -69,7 +69,7 @@ namespace CyleNor
             Ip = ip;
             Level = level;
             Message = message;
-            Hash = Service.EncryptString(uid + "|" + deviceUuid + "|" + session + "|" + time + "|" + level + "|" + message);
+            Hash = Service.GetMd5Hash(uid + "|" + deviceUuid + "|" + session + "|" + time + "|" + level + "|" + message);
         }
     }
 

@@ -14,7 +14,7 @@ namespace CyleNor
         {
             Task.Factory.StartNew(() =>
             {
-                Dictionary<string, string> heards = new Dictionary<string, string>()
+                Dictionary<string, string> parameters = new Dictionary<string, string>()
                 {
                     {"account", account},
                     {"password", password},
@@ -25,7 +25,7 @@ namespace CyleNor
 
                 // 登录请求不带旧的 token
                 user_token = "";
-                string res = RestPOSTOffical(portal_offical + "app/login", heards);
+                string res = RestPOSTOffical(portal_offical + "app/login", parameters);
 
                 if (res == "" || res == null)
                 {
@@ -37,14 +37,14 @@ namespace CyleNor
 
                 try
                 {
-                    JObject jObject1 = JsonConvert.DeserializeObject<JObject>(res);
-                    string Status = jObject1["status"].ToString();
-                    string Msg = jObject1["msg"]?.ToString() ?? "";
+                    JObject jObject = JsonConvert.DeserializeObject<JObject>(res);
+                    string Status = jObject["status"].ToString();
+                    string Msg = jObject["msg"]?.ToString() ?? "";
 
                     if (Status == "success")
                     {
                         // 用户信息记入凭据，再由凭据写回 Service（含该用户的线路、规则与设置）
-                        JToken data = jObject1["data"];
+                        JToken data = jObject["data"];
                         CredentialItem credential = CredentialStore.LoadUserCredential(data["username"]?.ToString() ?? account);
                         credential.Token = data["token"]?.ToString() ?? "";
                         credential.AutoLogin = true;
@@ -90,11 +90,11 @@ namespace CyleNor
             PostAccount(action, "app/device/logout", new Dictionary<string, string>() { {"device_uuid", uuid} });
         }
 
-        private static void PostAccount(Action<MsgBase> action, string path, Dictionary<string, string> heards)
+        private static void PostAccount(Action<MsgBase> action, string path, Dictionary<string, string> parameters)
         {
             Task.Factory.StartNew(() =>
             {
-                action(ParsePortalAnswer(RestPOSTOffical(portal_offical + path, heards), "无法连接服务器，请检查网络后重试"));
+                action(ParsePortalAnswer(RestPOSTOffical(portal_offical + path, parameters), "无法连接服务器，请检查网络后重试"));
             });
         }
     }

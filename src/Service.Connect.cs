@@ -18,14 +18,14 @@ namespace CyleNor
         {
             Task.Factory.StartNew(() =>
             {
-                Dictionary<string, string> heards = new Dictionary<string, string>()
+                Dictionary<string, string> parameters = new Dictionary<string, string>()
                 {
                     {"device_uuid", device_uuid},
                     {"device_name", Environment.MachineName},
                     {"platform", "windows"}
                 };
 
-                string res = RestPOSTOffical(portal_offical + "app/device/check", heards);
+                string res = RestPOSTOffical(portal_offical + "app/device/check", parameters);
                 action(ParsePortalAnswer(res, "设备校验失败"));
             });
         }
@@ -35,9 +35,9 @@ namespace CyleNor
         {
             try
             {
-                JObject jObject1 = JsonConvert.DeserializeObject<JObject>(res);
-                string Status = jObject1["status"]?.ToString() ?? "";
-                string Msg = jObject1["msg"]?.ToString() ?? "";
+                JObject jObject = JsonConvert.DeserializeObject<JObject>(res);
+                string Status = jObject["status"]?.ToString() ?? "";
+                string Msg = jObject["msg"]?.ToString() ?? "";
                 MsgState state = Status == "success" ? MsgState.Susuccess : Status == "ban" ? MsgState.Ban : MsgState.Error;
                 return new MsgBase { State = state, Message = Msg == "" && state != MsgState.Susuccess ? failMsg : Msg };
             }
@@ -167,7 +167,7 @@ namespace CyleNor
                 timer_check = new System.Timers.Timer(1000);
                 timer_check.Elapsed += (s, e) =>
                 {
-                    timeCount2++;
+                    timerCheckCount++;
                     GetGlobalNetwrokFlow();
                     TrafficUpdated?.Invoke(null, new TrafficUpdatedEventArgs
                     {
@@ -179,7 +179,7 @@ namespace CyleNor
                 };
                 if_timer_check_init = true;
             }
-            timeCount2 = 0;
+            timerCheckCount = 0;
             timer_check.Start();
         }
 

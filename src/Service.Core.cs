@@ -22,8 +22,7 @@ namespace CyleNor
         /// </summary>
         public static void ConfigCoreYaml(Action<MsgBase> action)
         {
-            string strFile = "";
-            strFile = SelectRule.Content;
+            string strFile = SelectRule.Content;
             string strFile_SaaS_Rule = "";
             // 远端模式且主线路不是 site 时，按 SaaS 规则包生成规则
             if (saas_rule_only == 1 && SelectVPN.Of_type != "site")
@@ -673,8 +672,8 @@ namespace CyleNor
         {
             try
             {
-                long uploadBytesPerSec = upload_limit > 0 ? (long)upload_limit * 1000000L / 8L : 0L;
-                long downloadBytesPerSec = download_limit > 0 ? (long)download_limit * 1000000L / 8L : 0L;
+                long uploadBytesPerSec = upload_limit > 0 ? upload_limit * 1000000L / 8L : 0L;
+                long downloadBytesPerSec = download_limit > 0 ? download_limit * 1000000L / 8L : 0L;
                 if (uploadBytesPerSec <= 0 && downloadBytesPerSec <= 0) return;
 
                 string body = "{\"up_bytes_per_sec\":" + uploadBytesPerSec + ",\"down_bytes_per_sec\":" + downloadBytesPerSec + "}";
@@ -756,15 +755,15 @@ namespace CyleNor
         {
             if (!string.IsNullOrEmpty(e.Data))
             {
-                if (e.Data.ToString().Contains("Start initial Compatible provider default") || e.Data.ToString().Contains("RESTful API listening at"))
+                if (e.Data.Contains("Start initial Compatible provider default") || e.Data.Contains("RESTful API listening at"))
                 {
                     clearYaml();
                 }
                 // 检测错误日志
-                if (e.Data.ToString().Contains("level=error") || e.Data.ToString().Contains("level=fatal"))
+                if (e.Data.Contains("level=error") || e.Data.Contains("level=fatal"))
                 {
                     // 提取错误信息
-                    sockConnectError = ExtractErrorMessage(e.Data.ToString());
+                    sockConnectError = ExtractErrorMessage(e.Data);
                 }
             }
         }

@@ -29,11 +29,11 @@ namespace CyleNor
 
                 try
                 {
-                    JObject jObject1 = JsonConvert.DeserializeObject<JObject>(res);
+                    JObject jObject = JsonConvert.DeserializeObject<JObject>(res);
 
-                    if (jObject1["status"]?.ToString() != "success")
+                    if (jObject["status"]?.ToString() != "success")
                     {
-                        message.Message = jObject1["msg"]?.ToString() ?? "设备列表获取失败";
+                        message.Message = jObject["msg"]?.ToString() ?? "设备列表获取失败";
                         message.State = MsgState.Error;
                         action(message);
                         return;
@@ -41,7 +41,7 @@ namespace CyleNor
 
                     DeviceList.Clear();
 
-                    foreach (JObject op in jObject1["data"])
+                    foreach (JObject op in jObject["data"])
                     {
                         DeviceList.Add(new DeviceClass()
                         {

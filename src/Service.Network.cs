@@ -36,7 +36,7 @@ namespace CyleNor
                 ifConnect = false;
                 StopDebugRealTimeMonitoring();
                 ClearPendingLogs();
-                try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                try { if (if_timer_check_init) { timerCheckCount = 0; timer_check.Stop(); } } catch { }
                 return;
             }
             if (!SocksProcessRun || SockProcess == null)
@@ -45,7 +45,7 @@ namespace CyleNor
                 ifConnect = false;
                 StopDebugRealTimeMonitoring();
                 ClearPendingLogs();
-                try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                try { if (if_timer_check_init) { timerCheckCount = 0; timer_check.Stop(); } } catch { }
                 return;
             }
 
@@ -59,7 +59,7 @@ namespace CyleNor
                     ifConnect = false;
                     StopDebugRealTimeMonitoring();
                     ClearPendingLogs();
-                    try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                    try { if (if_timer_check_init) { timerCheckCount = 0; timer_check.Stop(); } } catch { }
                     return;
                 }
 
@@ -87,7 +87,7 @@ namespace CyleNor
                 ifConnect = false;
                 StopDebugRealTimeMonitoring();
                 ClearPendingLogs();
-                try { if (if_timer_check_init) { timeCount2 = 0; timer_check.Stop(); } } catch { }
+                try { if (if_timer_check_init) { timerCheckCount = 0; timer_check.Stop(); } } catch { }
             }
         }
 
@@ -261,7 +261,7 @@ namespace CyleNor
             {
                 ManagementBaseObject objdns = objMO.GetMethodParameters("SetDNSServerSearchOrder");
                 objdns["DNSServerSearchOrder"] = dnsServers;
-                ManagementBaseObject objRet = objMO.InvokeMethod("SetDNSServerSearchOrder", objdns, null);
+                objMO.InvokeMethod("SetDNSServerSearchOrder", objdns, null);
             }
         }
 
@@ -295,10 +295,10 @@ namespace CyleNor
             {
                 ManagementBaseObject objdns = objMO.GetMethodParameters("SetDNSServerSearchOrder");
                 objdns["DNSServerSearchOrder"] = null;
-                ManagementBaseObject objRet = objMO.InvokeMethod("SetDNSServerSearchOrder", objdns, null);
+                objMO.InvokeMethod("SetDNSServerSearchOrder", objdns, null);
 
                 ManagementBaseObject objdhcp = objMO.GetMethodParameters("EnableDHCP");
-                objRet = objMO.InvokeMethod("EnableDHCP", objdhcp, null);
+                objMO.InvokeMethod("EnableDHCP", objdhcp, null);
             }
         }
 
@@ -582,7 +582,7 @@ namespace CyleNor
                     try
                     {
 
-                        if (ContentValue(strSec, "proxy").ToString() == "1")
+                        if (ContentValue(strSec, "proxy") == "1")
                         {
                             EnableProxy = true;
                         }
@@ -595,7 +595,7 @@ namespace CyleNor
                     {
                         EnableProxy = false;
                     }
-                    if (ContentValue(strSec, "exit").ToString() == "1")
+                    if (ContentValue(strSec, "exit") == "1")
                     {
                         CloseOnExit = true;
                     }
@@ -605,7 +605,7 @@ namespace CyleNor
                     }
                     try
                     {
-                        ProxyPort = ContentValue(strSec, "proxyport").ToString();
+                        ProxyPort = ContentValue(strSec, "proxyport");
                     }
                     catch
                     {
@@ -617,7 +617,7 @@ namespace CyleNor
                     }
                     try
                     {
-                        username = ContentValue(strSec, "username").ToString();
+                        username = ContentValue(strSec, "username");
                     }
                     catch
                     {
@@ -626,7 +626,7 @@ namespace CyleNor
 
                     try
 					{
-                        forceDNS = ContentValue(strSec, "fdns").ToString();
+                        forceDNS = ContentValue(strSec, "fdns");
                     }
                     catch
                     {
@@ -635,7 +635,7 @@ namespace CyleNor
 
                     try
                     {
-                        originDNS1 = ContentValue(strSec, "dnsp").ToString();
+                        originDNS1 = ContentValue(strSec, "dnsp");
                     }
                     catch
                     {
@@ -644,7 +644,7 @@ namespace CyleNor
 
                     try
                     {
-                        originDNS2 = ContentValue(strSec, "dnso").ToString();
+                        originDNS2 = ContentValue(strSec, "dnso");
                     }
                     catch
                     {
@@ -653,7 +653,7 @@ namespace CyleNor
 
                     try
                     {
-                        lc_select_server_id = ContentValue(strSec, "server").ToString();
+                        lc_select_server_id = ContentValue(strSec, "server");
                     }
                     catch
                     {
@@ -662,7 +662,7 @@ namespace CyleNor
 
                     try
                     {
-                        lc_select_rule_id = ContentValue(strSec, "rule_id").ToString();
+                        lc_select_rule_id = ContentValue(strSec, "rule_id");
                     }
                     catch
                     {
@@ -671,7 +671,7 @@ namespace CyleNor
 
                     try
                     { 
-                        applang = ContentValue(strSec, "lang").ToString();
+                        applang = ContentValue(strSec, "lang");
                     }
                     catch
                     {
@@ -680,7 +680,7 @@ namespace CyleNor
 
                     try
                     {
-                        if (ContentValue(strSec, "smart").ToString() == "0")
+                        if (ContentValue(strSec, "smart") == "0")
                         {
                             SmartAccl = false;
                         }
@@ -696,7 +696,7 @@ namespace CyleNor
 
                     try
                     {
-                        if (ContentValue(strSec, "rmd").ToString() == "0")
+                        if (ContentValue(strSec, "rmd") == "0")
                         {
                             RemoteDNS = false;
                         }
@@ -713,7 +713,7 @@ namespace CyleNor
                     // 读取智能加速绕过大陆开关
                     try
                     {
-                        if (ContentValue(strSec, "smartbypass").ToString() == "0")
+                        if (ContentValue(strSec, "smartbypass") == "0")
                         {
                             GEOIP_CN_DIRECT = false;
                         }
@@ -731,7 +731,7 @@ namespace CyleNor
             catch { }
         }
 
-        public static string EncryptString(string str)
+        public static string GetMd5Hash(string str)
         {
             try
             {
@@ -1111,7 +1111,7 @@ namespace CyleNor
                     int successCount = 0;
                     int failCount = 0;
                     List<LogEntry> failedLogs = new List<LogEntry>();
-                    List<LogEntry> successAsFailedLogs = new List<LogEntry>(); // 重试2次就视为成功的日志
+                    List<LogEntry> countedAsSuccessLogs = new List<LogEntry>(); // 重试2次就视为成功的日志
 
                     foreach (var batch in batches)
                     {
@@ -1146,7 +1146,7 @@ namespace CyleNor
                                 else
                                 {
                                     //直接视为成功
-                                    successAsFailedLogs.Add(log);
+                                    countedAsSuccessLogs.Add(log);
                                 }
                             }
                         }
@@ -1162,7 +1162,7 @@ namespace CyleNor
                         PendingLogs.AddRange(failedLogs);
 
                         // 将重试次数超限的日志添加到已上报日志ID记录（视为成功）
-                        foreach (var log in successAsFailedLogs)
+                        foreach (var log in countedAsSuccessLogs)
                         {
                             UploadedLogHashes.Add(log.Hash);
                         }
@@ -1171,7 +1171,7 @@ namespace CyleNor
                         CleanMaxRetriedLogsImmediately();
 
                         // 额外检查：如果有要求失败且没有任何成功，检查重试次数
-                        var totalProcessed = successCount + successAsFailedLogs.Count;
+                        var totalProcessed = successCount + countedAsSuccessLogs.Count;
                         if (failCount > 0 && totalProcessed == 0)
                         {
                             var highRetryCount = PendingLogs.Count(log => log.RetryCount >= 1);
@@ -1186,7 +1186,7 @@ namespace CyleNor
                     LastLogUploadTime = DateTime.Now;
                     LastUploadAttemptTime = DateTime.Now;
 
-                    int asSuccessCount = successAsFailedLogs.Count;
+                    int asSuccessCount = countedAsSuccessLogs.Count;
                     int stillFailedCount = failedLogs.Count;
                     string message = $"日志上报完成: 成功 {successCount} 条, " +
                                      $"视为成功 {asSuccessCount} 条, 失败 {stillFailedCount} 条";

@@ -120,7 +120,7 @@ namespace CyleNor
         public static event EventHandler<TrafficUpdatedEventArgs> TrafficUpdated;
         public static System.Timers.Timer timer_check;
         public static bool if_timer_check_init = false;
-        public static int timeCount2 = 0;
+        public static int timerCheckCount = 0;
         public static long traffic_up = 0;
         public static long traffic_down = 0;
         public static long traffic_up_delta = 0;

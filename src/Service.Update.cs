@@ -19,14 +19,14 @@ namespace CyleNor
 
                 try
                 {
-                    JObject jObject1 = JsonConvert.DeserializeObject<JObject>(res);
-                    string version = jObject1["data"]["version"].ToString();
+                    JObject jObject = JsonConvert.DeserializeObject<JObject>(res);
+                    string version = jObject["data"]["version"].ToString();
                     if (version == "")
                     {
                         throw new Exception();
                     }
                     remote_version = version;
-                    remote_download_url = jObject1["data"]["url"]?.ToString() ?? "";
+                    remote_download_url = jObject["data"]["url"]?.ToString() ?? "";
                     message.Message = "";
                     message.State = MsgState.Susuccess;
                 }

@@ -33,10 +33,10 @@ namespace CyleNor
 
                 try
                 {
-                    JObject jObject1;
+                    JObject jObject;
                     try
                     {
-                        jObject1 = JsonConvert.DeserializeObject<JObject>(res);
+                        jObject = JsonConvert.DeserializeObject<JObject>(res);
                     }
                     catch
                     {
@@ -48,7 +48,7 @@ namespace CyleNor
 
                     VpnList.Clear();
 
-                    foreach (JObject op in jObject1["data"])
+                    foreach (JObject op in jObject["data"])
                     {
                         try
                         {
@@ -123,8 +123,8 @@ namespace CyleNor
             //使用Task进行异步操作
             Task.Factory.StartNew(() =>
             {
-                // 添加header的数据
-                Dictionary<string, string> heards = new Dictionary<string, string>()
+                // 请求参数
+                Dictionary<string, string> parameters = new Dictionary<string, string>()
                 {
                     {"uid" , uid },
                     {"phone", phone},  // 发送电话号码
@@ -133,13 +133,7 @@ namespace CyleNor
                     {"lang", applang}
                 };
 
-                //起始结果为空，用于后续重新获取
-                string res = "";
-
-                if (res == "" || res == null)
-                {
-                    res = RestPOSTOffical(portal_offical + "app/rules/template/site", heards);
-                }
+                string res = RestPOSTOffical(portal_offical + "app/rules/template/site", parameters);
 
                 if (res == "" || res == null)
                 {
@@ -151,10 +145,10 @@ namespace CyleNor
 
                 try
                 {
-                    JObject jObject1;
+                    JObject jObject;
                     try
                     {
-                        jObject1 = JsonConvert.DeserializeObject<JObject>(res);
+                        jObject = JsonConvert.DeserializeObject<JObject>(res);
                     }
                     catch
                     {
@@ -165,12 +159,12 @@ namespace CyleNor
                     }
 
 
-                    string Status = jObject1["status"].ToString();
-                    string Msg = jObject1["msg"].ToString();
+                    string Status = jObject["status"].ToString();
+                    string Msg = jObject["msg"].ToString();
 
                     if (Status == "success")
                 {
-                    foreach (JObject op in jObject1["data"])
+                    foreach (JObject op in jObject["data"])
                     {
                         if (op["id"].ToString() == "0")
                         {
@@ -217,25 +211,8 @@ namespace CyleNor
 
                 Task.Factory.StartNew(() =>
                 {
-                    // 添加header的数据
-                    Dictionary<string, string> heards = new Dictionary<string, string>()
-                    {
-                            {"uid" , uid},
-                            {"phone", phone},  // 发送电话号码
-                            {"email", email},
-                            {"platform","windows" },
-                            {"lang", applang}
-                    };
+                    string res = RestGETOffical(portal_offical + "Saas/" + SelectVPN.Saas_Id + "/rules", "");
 
-                    //起始结果为空，用于后续重新获取
-                    string res = "";
-
-                    // 可以获取了
-                    if (res == ""||res==null)
-                    {
-                        res = RestGETOffical(portal_offical + "Saas/" + SelectVPN.Saas_Id + "/rules", "");
-                    }
-                    
                     if (res == "" || res == null)
                     {
                         message.Message = "SaaS规则获取失败";
@@ -248,10 +225,10 @@ namespace CyleNor
 
                     try
                     {
-                        JObject jObject1;
+                        JObject jObject;
                         try
                         {
-                            jObject1 = JsonConvert.DeserializeObject<JObject>(res);
+                            jObject = JsonConvert.DeserializeObject<JObject>(res);
                         }
                         catch
                         {
@@ -262,23 +239,23 @@ namespace CyleNor
                             return;
                         }
 
-                        string Msg = jObject1["message"].ToString();
+                        string Msg = jObject["message"].ToString();
 
                         // 返回数据为规则包的ID
-                        if (jObject1["data"] != null)
+                        if (jObject["data"] != null)
                         {
                             // 取出ID列表
                             List<string> ruleIds = new List<string>();
                             
                             // 检查 data 是否为数组类型
-                            if (jObject1["data"].Type == JTokenType.Array && jObject1["data"].HasValues)
+                            if (jObject["data"].Type == JTokenType.Array && jObject["data"].HasValues)
                             {
                                 // 使用HashSet去重
                                 HashSet<string> uniqueIds = new HashSet<string>();
                                 
-                                foreach (JToken daa in jObject1["data"])
+                                foreach (JToken idToken in jObject["data"])
                                 {
-                                    string ruleId = daa.ToString();
+                                    string ruleId = idToken.ToString();
                                     if (!string.IsNullOrEmpty(ruleId))
                                     {
                                         uniqueIds.Add(ruleId);
@@ -341,8 +318,8 @@ namespace CyleNor
 
             Task.Factory.StartNew(() =>
             {
-                // 添加header的数据
-                Dictionary<string, string> heards = new Dictionary<string, string>()
+                // 请求参数
+                Dictionary<string, string> parameters = new Dictionary<string, string>()
                 {
                         {"uid" , uid},
                         {"phone", phone},  // 发送电话号码
@@ -351,13 +328,7 @@ namespace CyleNor
                         {"lang", applang}
                 };
 
-                //起始结果为空，用于后续重新获取
-                string res = "";
-
-                if (res == "" || res == null)
-                {
-                    res = RestPOSTOffical(portal_offical + "app/rules/template", heards);
-                }
+                string res = RestPOSTOffical(portal_offical + "app/rules/template", parameters);
 
                 if (res == "" || res == null)
                 {
@@ -370,10 +341,10 @@ namespace CyleNor
 
                 try
                 {
-                    JObject jObject1;
+                    JObject jObject;
                     try
                     {
-                        jObject1 = JsonConvert.DeserializeObject<JObject>(res);
+                        jObject = JsonConvert.DeserializeObject<JObject>(res);
                     }
                     catch
                     {
@@ -385,14 +356,14 @@ namespace CyleNor
                     }
 
 
-                    string Status = jObject1["status"].ToString();
-                    string Msg = jObject1["msg"].ToString();
+                    string Status = jObject["status"].ToString();
+                    string Msg = jObject["msg"].ToString();
 
                     if (Status == "success")
                     {
                         RuleList.Clear();
                         // 去重处理：使用HashSet存储已添加的规则ID
-                        JToken dataToken = jObject1["data"];
+                        JToken dataToken = jObject["data"];
                         HashSet<string> addedRuleIds = new HashSet<string>();
                         
                         foreach (JObject op in dataToken)
@@ -411,9 +382,7 @@ namespace CyleNor
                                 });
                             }
                         }
-                        int uniqueRuleCount = addedRuleIds.Count;
-                        int originalRuleCount = dataToken.Count();
-                        
+
                         message.State = MsgState.Susuccess;
                         action(message);
                         isLoadingRule = false;
@@ -608,7 +577,6 @@ namespace CyleNor
                         return;
                     }
 
-                    // 使用dataObject替代node，简化代码
                     SelectVPN.Name = dataObject["name"]?.ToString() ?? SelectVPN.Name;
                     SelectVPN.Info = dataObject["remarks"]?.ToString() ?? "";
                     SelectVPN.Location = dataObject["country"]?.ToString() ?? "";
@@ -698,8 +666,8 @@ namespace CyleNor
             string secret = "CLASH_SECRET_PLACEHOLDER"; // 与 YAML 模板中的 secret 一致
 
             // 路径和请求体
-            string is64Bit = is64BitOS ? "amd64" : "i386";
-            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sock", is64Bit, "config", "config.yaml");
+            string archFolder = is64BitOS ? "amd64" : "i386";
+            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sock", archFolder, "config", "config.yaml");
             
             // 检查文件是否存在
             if (!System.IO.File.Exists(path))
