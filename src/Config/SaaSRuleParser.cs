@@ -109,13 +109,13 @@ namespace CyleNor.Config
             // 单部分：历史上一个字符串只能是 CIDR 或 Domain，类型由内容格式推断
             if (parts.Length == 1)
             {
-                string h = parts[0];
-                string hip = NormalizeIPCIDR(h);
-                if (hip != null)
-                    return "IP-CIDR," + hip + "," + target;
-                string hd = NormalizeDomain(h);
-                if (hd != null)
-                    return "DOMAIN-SUFFIX," + hd + "," + target;
+                string entry = parts[0];
+                string cidr = NormalizeIPCIDR(entry);
+                if (cidr != null)
+                    return "IP-CIDR," + cidr + "," + target;
+                string domain = NormalizeDomain(entry);
+                if (domain != null)
+                    return "DOMAIN-SUFFIX," + domain + "," + target;
                 return null;
             }
 
@@ -123,10 +123,10 @@ namespace CyleNor.Config
                 return null;
 
             string ruleType = parts[0].ToUpperInvariant();
-            string rv = parts[1];
+            string value = parts[1];
 
             // 端口/协议通配 `*` 直接丢弃（后端已过滤，但这里再保险一次）
-            if (rv == "*")
+            if (value == "*")
                 return null;
 
             // 宽松匹配（SUFFIX / KEYWORD 缩写）
@@ -135,33 +135,33 @@ namespace CyleNor.Config
                 case "SUFFIX":
                 case "DOMAIN-SUFFIX":
                 {
-                    string d = NormalizeDomain(rv);
+                    string d = NormalizeDomain(value);
                     return d != null ? "DOMAIN-SUFFIX," + d + "," + target : null;
                 }
                 case "KEYWORD":
                 case "DOMAIN-KEYWORD":
                 {
-                    string k = NormalizeKeyword(rv);
+                    string k = NormalizeKeyword(value);
                     return k != null ? "DOMAIN-KEYWORD," + k + "," + target : null;
                 }
                 case "DOMAIN":
                 {
-                    string d = NormalizeDomain(rv);
+                    string d = NormalizeDomain(value);
                     return d != null ? "DOMAIN," + d + "," + target : null;
                 }
                 case "IP-CIDR":
                 {
-                    string h = NormalizeIPCIDR(rv);
-                    return h != null ? "IP-CIDR," + h + "," + target : null;
+                    string cidr = NormalizeIPCIDR(value);
+                    return cidr != null ? "IP-CIDR," + cidr + "," + target : null;
                 }
                 case "IP-CIDR6":
                 {
-                    string h = NormalizeIPCIDR(rv);
-                    return h != null ? "IP-CIDR6," + h + "," + target : null;
+                    string cidr = NormalizeIPCIDR(value);
+                    return cidr != null ? "IP-CIDR6," + cidr + "," + target : null;
                 }
                 case "NETWORK":
                 {
-                    string u = rv.ToUpperInvariant();
+                    string u = value.ToUpperInvariant();
                     if (u != "TCP" && u != "UDP") return null;
                     return "NETWORK," + u + "," + target;
                 }
@@ -174,8 +174,8 @@ namespace CyleNor.Config
                 case "PROCESS-PATH":
                 {
                     // 这些类型原样透传（不强制校验）
-                    if (string.IsNullOrWhiteSpace(rv)) return null;
-                    return ruleType + "," + rv + "," + target;
+                    if (string.IsNullOrWhiteSpace(value)) return null;
+                    return ruleType + "," + value + "," + target;
                 }
                 default:
                     return null;
@@ -208,7 +208,7 @@ namespace CyleNor.Config
                 d = d.Substring(0, colonIdx);
             }
 
-            // SBP1C3.0 新增防护:
+            // 防护:
             // - 拒绝字面 "*"、内嵌通配 / 含空白
             // - 前导 *. 剥离一次，开头/结尾 . 全部剥离
             if (d.StartsWith("*.")) d = d.Substring(2);
@@ -217,8 +217,8 @@ namespace CyleNor.Config
 
             if (string.IsNullOrEmpty(d) || d.Length > 253) return null;
             if (d.Contains("*") || d.Contains(" ") || d.Contains("\t")) return null;
-            IPAddress dummyAttr;
-            if (IPAddress.TryParse(d, out dummyAttr)) return null; // 防呆:IP 误放进 domain 字段
+            IPAddress ip;
+            if (IPAddress.TryParse(d, out ip)) return null; // 防呆:IP 误放进 domain 字段
             string[] labels = d.Split('.');
             if (labels.Length == 0) return null;
 
@@ -246,35 +246,35 @@ namespace CyleNor.Config
 
         private static string NormalizeIPCIDR(string raw)
         {
-            string h = raw.Trim();
-            if (string.IsNullOrEmpty(h)) return null;
+            string cidr = raw.Trim();
+            if (string.IsNullOrEmpty(cidr)) return null;
 
-            string[] hp = h.Split('/');
-            if (hp.Length != 1 && hp.Length != 2) return null;
-            string hip = hp[0].Trim();
+            string[] cidrParts = cidr.Split('/');
+            if (cidrParts.Length != 1 && cidrParts.Length != 2) return null;
+            string address = cidrParts[0].Trim();
 
             // IPv4 严格校验
-            if (IPv4Strict.IsMatch(hip))
+            if (IPv4Strict.IsMatch(address))
             {
-                int hPrefix;
-                if (hp.Length == 1)
-                    hPrefix = 32;
-                else if (!int.TryParse(hp[1].Trim(), out hPrefix) || hPrefix < 0 || hPrefix > 32)
+                int prefix;
+                if (cidrParts.Length == 1)
+                    prefix = 32;
+                else if (!int.TryParse(cidrParts[1].Trim(), out prefix) || prefix < 0 || prefix > 32)
                     return null;
-                return string.Format("{0}/{1}", hip, hPrefix);
+                return string.Format("{0}/{1}", address, prefix);
             }
 
             // IPv6
             IPAddress addr;
-            if (hip.Contains(":") && IPAddress.TryParse(hip, out addr)
+            if (address.Contains(":") && IPAddress.TryParse(address, out addr)
                 && addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
                 int prefix;
-                if (hp.Length == 1)
+                if (cidrParts.Length == 1)
                     prefix = 128;
-                else if (!int.TryParse(hp[1].Trim(), out prefix) || prefix < 0 || prefix > 128)
+                else if (!int.TryParse(cidrParts[1].Trim(), out prefix) || prefix < 0 || prefix > 128)
                     return null;
-                return string.Format("{0}/{1}", hip, prefix);
+                return string.Format("{0}/{1}", address, prefix);
             }
 
             return null;
@@ -297,7 +297,7 @@ namespace CyleNor.Config
         }
 
         // ============================================================
-        // SBP1C3.0 App 匹配 / 兜底目标 / Sing-box 规则输出
+        // App 匹配 / 兜底目标 / Sing-box 规则输出
         // ============================================================
 
         /// <summary>
