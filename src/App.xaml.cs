@@ -52,7 +52,7 @@ namespace CyleNor
         private void ShowMainWindow()
         {
             WF_MainWindow main = new WF_MainWindow();
-            main.myevent += (value) =>
+            main.SessionEnded += (value) =>
             {
                 if (value == "Switch" || value == "Logout")
                 {

@@ -45,8 +45,8 @@ namespace CyleNor
         // 托盘图标
         public static System.Windows.Forms.NotifyIcon notifyIcon;
 
-        public delegate void mydelegate(string value);
-        public event mydelegate myevent;
+        public delegate void SessionEndedHandler(string value);
+        public event SessionEndedHandler SessionEnded;
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
@@ -487,7 +487,7 @@ namespace CyleNor
                                 Service.username = "";
                                 Service.user_token = "";
                                 Service.user_token_type = "";
-                                myevent?.Invoke("Switch");
+                                SessionEnded?.Invoke("Switch");
                                 if (notifyIcon != null) { notifyIcon.Dispose(); notifyIcon = null; }
                                 this.Close();
                                 break;
@@ -505,7 +505,7 @@ namespace CyleNor
                                     WindowStartupLocation = WindowStartupLocation.CenterOwner
                                 };
                                 okmsg1.ShowDialog();
-                                myevent?.Invoke("Switch");
+                                SessionEnded?.Invoke("Switch");
                                 if (notifyIcon != null) { notifyIcon.Dispose(); notifyIcon = null; }
                                 this.Close();
                                 break;
@@ -523,7 +523,7 @@ namespace CyleNor
                                     WindowStartupLocation = WindowStartupLocation.CenterOwner
                                 };
                                 okmsg2.ShowDialog();
-                                myevent?.Invoke("Switch");
+                                SessionEnded?.Invoke("Switch");
                                 if (notifyIcon != null) { notifyIcon.Dispose(); notifyIcon = null; }
                                 this.Close();
                                 break;
@@ -592,7 +592,7 @@ namespace CyleNor
                                 Service.username = "";
                                 Service.user_token = "";
                                 Service.user_token_type = "";
-                                myevent?.Invoke("Logout");
+                                SessionEnded?.Invoke("Logout");
                                 if (notifyIcon != null)
                                 {
                                     notifyIcon.Dispose();
@@ -646,19 +646,19 @@ namespace CyleNor
                 return;
             }
 
-            WF_NodeWindow w1 = new WF_NodeWindow
+            WF_NodeWindow nodeWindow = new WF_NodeWindow
             {
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            w1.myevent += new WF_NodeWindow.mydelegate(NodeWindow_myevent);
-            w1.ShowDialog();
+            nodeWindow.NodeSelected += new WF_NodeWindow.NodeSelectedHandler(NodeWindow_NodeSelected);
+            nodeWindow.ShowDialog();
         }
 
         /// <summary>
         /// 节点选择完成回调
         /// </summary>
-        private void NodeWindow_myevent(VPNClass value)
+        private void NodeWindow_NodeSelected(VPNClass value)
         {
             if (value != null)
             {
@@ -797,7 +797,7 @@ namespace CyleNor
                     if (dict.Contains(key))
                     {
                         string value = dict[key] as string;
-                        if (value != null && !string.IsNullOrEmpty(value))
+                        if (!string.IsNullOrEmpty(value))
                         {
                             return value;
                         }
@@ -808,7 +808,7 @@ namespace CyleNor
                 if (this.Resources.Contains(key))
                 {
                     string value = this.Resources[key] as string;
-                    if (value != null && !string.IsNullOrEmpty(value))
+                    if (!string.IsNullOrEmpty(value))
                     {
                         return value;
                     }
@@ -818,7 +818,7 @@ namespace CyleNor
                 try
                 {
                     string appValue = System.Windows.Application.Current.FindResource(key) as string;
-                    if (appValue != null && !string.IsNullOrEmpty(appValue))
+                    if (!string.IsNullOrEmpty(appValue))
                     {
                         return appValue;
                     }

@@ -9,8 +9,8 @@ namespace CyleNor
     /// </summary>
     public partial class WF_NodeWindow : Window
     {
-        public delegate void mydelegate(VPNClass value);
-        public event mydelegate myevent;
+        public delegate void NodeSelectedHandler(VPNClass value);
+        public event NodeSelectedHandler NodeSelected;
 
         public WF_NodeWindow()
         {
@@ -68,7 +68,7 @@ namespace CyleNor
         private void Node_Click(object sender, MouseButtonEventArgs e)
         {
             e.Handled = true;
-            myevent?.Invoke(((FrameworkElement)sender).Tag as VPNClass);
+            NodeSelected?.Invoke(((FrameworkElement)sender).Tag as VPNClass);
             Close();
         }
 

@@ -511,7 +511,7 @@ namespace CyleNor.Controls
                         if (dict.Contains(key))
                         {
                             var value = dict[key] as string;
-                            if (value != null && !string.IsNullOrEmpty(value))
+                            if (!string.IsNullOrEmpty(value))
                             {
                                 return value;
                             }
@@ -521,7 +521,7 @@ namespace CyleNor.Controls
                     if (window.Resources.Contains(key))
                     {
                         var value = window.Resources[key] as string;
-                        if (value != null && !string.IsNullOrEmpty(value))
+                        if (!string.IsNullOrEmpty(value))
                         {
                             return value;
                         }
@@ -531,7 +531,7 @@ namespace CyleNor.Controls
                 if (this.Resources.Contains(key))
                 {
                     var value = this.Resources[key] as string;
-                    if (value != null && !string.IsNullOrEmpty(value))
+                    if (!string.IsNullOrEmpty(value))
                     {
                         return value;
                     }
@@ -540,7 +540,7 @@ namespace CyleNor.Controls
                 try
                 {
                     var appValue = System.Windows.Application.Current.FindResource(key) as string;
-                    if (appValue != null && !string.IsNullOrEmpty(appValue))
+                    if (!string.IsNullOrEmpty(appValue))
                     {
                         return appValue;
                     }

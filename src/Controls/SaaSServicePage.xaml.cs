@@ -973,10 +973,7 @@ namespace CyleNor.Controls
                     // 计算数据点高度（从下往上）
                     // normalizedValue = 0 时，在 bottomY（Y=90）
                     // normalizedValue = 1 时，在 topY（Y=10）
-                    double minHeightY = topY;          // 最大值时的垂直位置：Y=10
-                    double maxHeightY = bottomY;       // 最小值（0）时的垂直位置：Y=90
-                    
-                    double y = maxHeightY - normalizedValue * (maxHeightY - minHeightY);
+                    double y = bottomY - normalizedValue * (bottomY - topY);
                     
                     points.Add(new Point(x, y));
                 }
@@ -1066,14 +1063,14 @@ namespace CyleNor.Controls
             WF_NodeWindow vw = new WF_NodeWindow();
             vw.Owner = System.Windows.Window.GetWindow(this);
             vw.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            vw.myevent += new WF_NodeWindow.mydelegate(NodeWindow_myevent);
+            vw.NodeSelected += new WF_NodeWindow.NodeSelectedHandler(NodeWindow_NodeSelected);
             vw.ShowDialog();
         }
 
         /// <summary>
         /// 节点选择事件
         /// </summary>
-        private void NodeWindow_myevent(VPNClass value)
+        private void NodeWindow_NodeSelected(VPNClass value)
         {
             if (value != null)
             {

@@ -19,7 +19,7 @@ namespace CyleNor.Controls
     /// </summary>
     public partial class SettingsPage : UserControl
     {
-        private bool isFirst;
+        private bool languageSelectionReady;
         private bool ifloaded;
         private bool _isInitialized = false;
 
@@ -64,7 +64,7 @@ namespace CyleNor.Controls
             InitializeSettings();
             checkDNS();
             ifloaded = true;
-            isFirst = true;
+            languageSelectionReady = true;
             _isInitialized = true;
 
         }
@@ -142,7 +142,7 @@ namespace CyleNor.Controls
                 this.tbUUID.Text = Service.device_uuid;
             }
             System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
-            this.tbOS.Text = SettingsPage.get_OSVersion();
+            this.tbOS.Text = SettingsPage.GetOSVersion();
             this.tbVersion.Text = asm.GetName().Version.ToString();
         }
 
@@ -256,7 +256,7 @@ namespace CyleNor.Controls
             thread.Start();
         }
 
-        public static string get_OSVersion()
+        public static string GetOSVersion()
         {
             try
             {
@@ -275,12 +275,12 @@ namespace CyleNor.Controls
             }
         }
 
-        private bool IsPingIP(string v)
+        private bool IsPingIP(string ipAddress)
         {
             try
             {
                 using Ping ping = new Ping();
-                return ping.Send(v, 1000).Status == IPStatus.Success;
+                return ping.Send(ipAddress, 1000).Status == IPStatus.Success;
             }
             catch
             {
@@ -315,7 +315,7 @@ namespace CyleNor.Controls
         /// </summary>
         private void OnLanguageSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (isFirst)
+            if (languageSelectionReady)
             {
                 // 获取所选语言的标记
                 string languageCode = ((ComboBoxItem)LanguageComboBox.SelectedItem)?.Tag.ToString();
@@ -463,7 +463,6 @@ namespace CyleNor.Controls
         {
             Service.EnableProxy = false;
             tbProxyPort.IsEnabled = true;
-            tbProxyPort.IsEnabled = true;
             CredentialStore.SaveCurrentUserCredential();
         }
 
@@ -541,17 +540,17 @@ namespace CyleNor.Controls
                         case MsgState.Susuccess:
                             try
                             {
-                                Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                                Version version1 = new Version(Service.remote_version);
-                                if (version < version1)
+                                Version localVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+                                Version remoteVersion = new Version(Service.remote_version);
+                                if (localVersion < remoteVersion)
                                 {
                                     if (Service.ifConnect)
                                     {
-                                        WF_OKView request_fail = new WF_OKView();
-                                        request_fail.DialogContent = GetLocalizedString("Main_Speed_NeedStop");
-                                        request_fail.Owner = Window.GetWindow(this);
-                                        request_fail.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                                        request_fail.ShowDialog();
+                                        WF_OKView needStopDialog = new WF_OKView();
+                                        needStopDialog.DialogContent = GetLocalizedString("Main_Speed_NeedStop");
+                                        needStopDialog.Owner = Window.GetWindow(this);
+                                        needStopDialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                                        needStopDialog.ShowDialog();
                                     }
                                     else
                                     {
