@@ -142,8 +142,6 @@ namespace CyleNor
                     Source = new Uri(langFilePath, UriKind.Relative)
                 };
                 this.Resources.MergedDictionaries.Add(langDict);
-
-                langDict.Contains("wf_page_title_saas");
             }
             catch (Exception ex)
             {
@@ -453,11 +451,9 @@ namespace CyleNor
                 return;
             }
 
-            string usmsg = GetLocalizedString("Main_Menu_Change") + "?";
-
             WF_OKCancelView okmsg = new WF_OKCancelView
             {
-                DialogContent = usmsg,
+                DialogContent = GetLocalizedString("Main_Menu_Change") + "?",
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };

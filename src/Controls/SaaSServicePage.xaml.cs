@@ -37,7 +37,7 @@ namespace CyleNor.Controls
         // 当前IP地址
         private string _currentIPAddress = "";
 
-        // 数据链拟合模型（流量-时间过程线）
+        // 流量折线图的数据点（上传/下载速度随时间）
         private const int MaxDataPoints = 40;
         private List<double> _uploadHistory = new List<double>();
         private List<double> _downloadHistory = new List<double>();
@@ -860,7 +860,7 @@ namespace CyleNor.Controls
                 tb_trafficdown.Text = e.DownloadSpeed;
                 tb_trafficdownunit.Text = e.DownloadUnit;
 
-                // 数据链拟合更新
+                // 更新流量折线图
                 if (double.TryParse(e.UploadSpeed, out double uploadValue) && 
                     double.TryParse(e.DownloadSpeed, out double downloadValue))
                 {
@@ -893,7 +893,7 @@ namespace CyleNor.Controls
         }
 
         /// <summary>
-        /// 数据链拟合更新
+        /// 更新流量折线图
         /// 使用最近20个数据点的最大值作为峰值，然后从下往上绘制折线
         /// </summary>
         private void UpdateChart(Path path, double newValue, List<double> history)
@@ -907,7 +907,7 @@ namespace CyleNor.Controls
                 history.RemoveAt(0);
             }
 
-            // 计算拟合曲线几何图形
+            // 计算折线的几何图形
             if (history.Count > 1)
             {
                 // 检查是否有有效数据（至少有一个大于0的数据点）
@@ -1097,7 +1097,7 @@ namespace CyleNor.Controls
                     }
                 }
 
-                // 如果已连接，重新抓包并刷新yaml
+                // 如果已连接，重新获取规则并刷新配置
                 if (Service.ifConnect)
                 {
                     // 重置检测状态（规则配置成功后重新检测）
